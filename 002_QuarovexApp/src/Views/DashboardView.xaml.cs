@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace Quarovex.App.Views;
+
+public partial class DashboardView : UserControl
+{
+    /// <summary>
+    /// View only; its data comes from the inherited DataContext.
+    /// </summary>
+    public DashboardView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace Quarovex.App.Views;
+
+public partial class DevicesView : UserControl
+{
+    /// <summary>
+    /// View only; its data comes from the inherited DataContext.
+    /// </summary>
+    public DevicesView() => InitializeComponent();
+}

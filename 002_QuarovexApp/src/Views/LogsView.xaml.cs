@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace Quarovex.App.Views;
+
+public partial class LogsView : UserControl
+{
+    /// <summary>
+    /// Code-behind holds only initialisation.
+    /// </summary>
+    public LogsView() => InitializeComponent();
+}
