@@ -83,8 +83,8 @@ public static class BootCodeWriter
         // written back unchanged.
         device.Write(0, sector0);
 
-        // Core is a sector number, so multiplying by S gives the byte offset on the device.
-        device.Write(plan.CoreImageArea.Core * S, coreImg);
+        // StartLba is a sector number, so multiplying by S gives the byte offset on the device.
+        device.Write(plan.CoreImageArea.StartLba * S, coreImg);
         device.Flush();
     }
 
@@ -101,7 +101,7 @@ public static class BootCodeWriter
             throw new InstallException("Verification failed: the boot code in the first sector does not match.");
 
         byte[] core = new byte[coreImg.Length];
-        device.Read(plan.CoreImageArea.Core * S, core);
+        device.Read(plan.CoreImageArea.StartLba * S, core);
         if (!core.AsSpan().SequenceEqual(coreImg))
             throw new InstallException("Verification failed: the GRUB core image on the disk does not match.");
     }

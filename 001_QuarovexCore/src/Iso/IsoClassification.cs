@@ -1,22 +1,6 @@
 namespace Quarovex.Core.Iso;
 
 /// <summary>
-/// Which distribution family an image belongs to, and whether booting it is supported.
-/// </summary>
-public enum IsoKind
-{
-    NotAnIso,
-    WindowsSetup,   // Windows setup/installation media
-    WinPe,          // Windows Preinstallation Environment
-    UbuntuCasper,
-    DebianLive,
-    FedoraLive,
-    AndroidX86,     // Android-x86, Bliss OS
-    LinuxLoopbackCfg,
-    Unknown
-}
-
-/// <summary>
 /// Handler is empty whenever Support is None, so only supported kinds name a boot path.
 /// </summary>
 public sealed record IsoClassification(

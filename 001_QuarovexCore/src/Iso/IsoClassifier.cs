@@ -56,10 +56,12 @@ public static class IsoClassifier
 
     /// <summary>
     /// Every probe is wrapped so that a corrupt directory entry counts as absent instead of failing
-    /// the whole classification.
+    /// the whole classification. ISO 9660 keeps the dot of a name with no extension
+    /// ("VMLINUZ.;1"), so such a name is also looked up with it.
     /// </summary>
     private static IsoClassification Classify(DiscUtils.DiscFileSystem fs)
-        => Classify(path => SafeExists(fs.FileExists, path),
+        => Classify(path => SafeExists(fs.FileExists, path)
+                            || (!Path.HasExtension(path) && SafeExists(fs.FileExists, path + ".")),
                     path => SafeExists(fs.DirectoryExists, path));
 
     /// <summary>

@@ -1,12 +1,5 @@
 namespace Quarovex.Core.Iso;
 
-/// <summary>Which stage of adding an image the progress refers to.</summary>
-public enum CopyPhase
-{
-    Copying,
-    Verifying,
-}
-
 /// <summary>Progress while adding an image: bytes copied, then bytes verified.</summary>
 public readonly record struct CopyProgress(CopyPhase Phase, long BytesDone, long BytesTotal)
 {
