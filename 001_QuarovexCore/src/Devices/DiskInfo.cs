@@ -61,7 +61,7 @@ public sealed record DiskInfo
     /// <summary>True if an existing Quarovex layout is recognizable on the disk.</summary>
     public bool LooksLikeQuarovex =>
         Partitions.Any(p => string.Equals(p.Label, "QUAROVEX", StringComparison.OrdinalIgnoreCase))
-        && Partitions.Any(p => string.Equals(p.Label, "QUAROVEX-EFI", StringComparison.OrdinalIgnoreCase)
+        && Partitions.Any(p => string.Equals(p.Label, "QUAROVEXEFI", StringComparison.OrdinalIgnoreCase)
                                || (p.SizeBytes == 32L * 1024 * 1024
                                    && p.TypeName.Contains("EFI", StringComparison.OrdinalIgnoreCase)));
 }

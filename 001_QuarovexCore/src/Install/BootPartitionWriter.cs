@@ -10,7 +10,7 @@ namespace Quarovex.Core.Install;
 /// </summary>
 public static class BootPartitionWriter
 {
-    public const string VolumeLabel = "QUAROVEX-EFI";
+    public const string VolumeLabel = "QUAROVEXEFI";
     public const string LayoutInfoPath = "quarovex\\layout.json";
 
     private static readonly JsonSerializerOptions Json = new()
@@ -207,8 +207,8 @@ public static class BootPartitionWriter
     private static void WriteFile(FatFileSystem fs, string path, byte[] data)
     {
         // Creates the parent directory on demand; CreateDirectory is expected to make any missing
-        // intermediate directories as well.
-        string? dir = Path.GetDirectoryName(path);
+        // intermediate directories as well. FAT paths use '\' on every platform.
+        string? dir = path[..Math.Max(0, path.LastIndexOf('\\'))];
         if (!string.IsNullOrEmpty(dir) && !fs.DirectoryExists(dir))
         {
             fs.CreateDirectory(dir);
