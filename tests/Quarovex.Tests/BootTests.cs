@@ -168,6 +168,15 @@ public class BootTests : IDisposable
         BootMenu.Apply(device, plan, payload, chosen, null);
         Assert.Equal(chosen, BootMenu.Read(device, plan));
         Assert.DoesNotContain("quarovex/themes/custom/background.jpg", BootPartitionWriter.ReadUserFiles(device, plan, payload).Keys);
+
+        // Turned on and off again, the custom theme reuses the space of the deleted files.
+        for (int i = 0; i < 2; i++)
+        {
+            BootMenu.Apply(device, plan, payload, custom, Jpeg);
+            BootMenu.Apply(device, plan, payload, chosen, null);
+        }
+        Assert.Equal(chosen, BootMenu.Read(device, plan));
+        BootPartitionWriter.Verify(device, plan, payload);
     }
 
     [Fact]

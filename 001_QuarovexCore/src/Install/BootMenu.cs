@@ -199,7 +199,13 @@ public static partial class BootMenu
             if (!theme_txt.Contains("desktop-image:"))
                 throw new InstallException("The built-in theme has an unexpected format.");
 
-            if (!fs.DirectoryExists(CustomDir)) fs.CreateDirectory(CustomDir);
+            if (!fs.DirectoryExists(CustomDir))
+            {
+                // DiscUtils.Fat 1.0.54 leaves a new directory's cluster as it finds it, and the bytes
+                // of deleted files there read as entries, so the free space is zeroed first.
+                ZeroFreeSpace(fs);
+                fs.CreateDirectory(CustomDir);
+            }
             // The custom theme is always saved as theme.txt, whatever the text size, but its
             // content comes from the file for the chosen size.
             Write(fs, CustomDir + @"\theme.txt", Encoding.UTF8.GetBytes(theme_txt));
@@ -238,6 +244,21 @@ public static partial class BootMenu
         // ASCII is enough because every value has already been checked against a fixed list or
         // pattern.
         Write(fs, SettingsPath, Encoding.ASCII.GetBytes(cfg.ToString()));
+    }
+
+    private static void ZeroFreeSpace(FatFileSystem fs)
+    {
+        const string filler = @"quarovex\zero.tmp";
+        var zeros = new byte[1024 * 1024];
+        using (var file = fs.OpenFile(filler, FileMode.Create, FileAccess.Write))
+        {
+            // AvailableSpace counts a few clusters past the end of the volume, so the last MiB is
+            // left as it is: the partition was cleared when written, and this much free space is
+            // never filled.
+            for (long left = fs.AvailableSpace - zeros.Length; left > 0; left -= zeros.Length)
+                file.Write(zeros, 0, (int)Math.Min(zeros.Length, left));
+        }
+        fs.DeleteFile(filler);
     }
 
     private static void Write(FatFileSystem fs, string path, byte[] data)

@@ -104,6 +104,13 @@ public static class BootPartitionWriter
             throw new InstallException("The boot files do not fit in the boot partition.");
         }
 
+        // The formatter leaves the old tables of a FAT volume that was here before (a used drive,
+        // or an update), and a new directory is read with the stale entries left in its cluster,
+        // so the new files would be chained through the old ones. The partition is cleared first.
+        var zeros = new byte[1024 * 1024];
+        for (long cleared = 0; cleared < partition.SizeBytes; cleared += zeros.Length)
+            device.Write(partition.OffsetBytes + cleared, zeros.AsSpan(0, (int)Math.Min(zeros.Length, partition.SizeBytes - cleared)));
+
         using var stream = new PartitionStream(device, partition, writable: true);
 
         // Starting LBA and sector count are narrowed with checked casts, so a partition beyond int
