@@ -75,8 +75,8 @@ public sealed class WindowsDiskEnumerator : IDiskEnumerator
                 Bus = MapBus(Convert.ToInt32(d["BusType"] ?? 0)),
                 PartitionStyle = Convert.ToInt32(d["PartitionStyle"] ?? 0) switch
                 {
-                    1 => PartitionStyle.MBR,
-                    2 => PartitionStyle.GPT,
+                    1 => PartitionStyle.Mbr,
+                    2 => PartitionStyle.Gpt,
                     _ => PartitionStyle.Raw,
                 },
                 IsSystem = d["IsSystem"] as bool? ?? false,
@@ -89,8 +89,8 @@ public sealed class WindowsDiskEnumerator : IDiskEnumerator
                 // A null protect set means the encryption probe
                 // failed — unproven, so "locked" is unknown.
                 Encryption = encrypted is null ? EncryptionState.Unknown
-                    : letters.Overlaps(encrypted) ? EncryptionState.Locked
-                    : EncryptionState.None,
+                    : letters.Overlaps(encrypted) ? EncryptionState.Encrypted
+                    : EncryptionState.NotEncrypted,
                 IsDynamicOrPooled = dynamicDisks.Contains(number),
                 Partitions = parts,
             });
@@ -241,7 +241,7 @@ public sealed class WindowsDiskEnumerator : IDiskEnumerator
     static BusKind MapBus(int busType) => busType switch
     {
         1 => BusKind.Scsi,
-        3 => BusKind.Atapi,
+        3 => BusKind.Ata,
         7 => BusKind.Usb,
         8 => BusKind.Raid,
         11 => BusKind.Sata,
