@@ -16,17 +16,6 @@ using Serilog;
 
 namespace Quarovex.App.ViewModels;
 
-/// <summary>
-/// One timeout choice.
-/// -1 means the user picks an entry in the menu; a number counts down before the first entry starts.
-/// </summary>
-public sealed record TimeoutOption(string Label, int Seconds);
-
-/// <summary>
-/// One text-size choice, also with its own mockup size for the preview.
-/// </summary>
-public sealed record TextSizeOption(string Label, string Id, double PreviewFontSize);
-
 /// <summary>The Boot menu tab – theme, background, resolution, timeout and text size of a drive's boot menu.</summary>
 public sealed partial class BootMenuViewModel : ObservableObject
 {
@@ -225,7 +214,7 @@ public sealed partial class BootMenuViewModel : ObservableObject
             exception is InstallException or DiskAccessException or IOException or
                 UnauthorizedAccessException or LayoutException)
         {
-            DriveNote = "Could not read the drive: " + DriveErrors.Describe(exception, DriveActivity.AccessingDrive);
+            DriveNote = "Could not read the drive: " + DriveErrors.Describe(exception, DriveActivity.Other);
         }
     }
 
@@ -362,7 +351,7 @@ public sealed partial class BootMenuViewModel : ObservableObject
                 UnauthorizedAccessException or LayoutException or System.Management.ManagementException)
         {
             Log.Error(exception, "Writing boot menu settings to disk {Disk} failed", drive.Disk.Number);
-            Status = "Not saved: " + DriveErrors.Describe(exception, DriveActivity.AccessingDrive);
+            Status = "Not saved: " + DriveErrors.Describe(exception, DriveActivity.Other);
         }
         finally
         {

@@ -62,7 +62,7 @@ public sealed class DiskItem
 
     public string BitLockerText => Disk.Encryption switch
     {
-        EncryptionState.EncryptedLikely => "Encrypted volume present",
+        EncryptionState.Encrypted => "Encrypted volume present",
         EncryptionState.NotEncrypted => "Not encrypted",
         _ => "Unknown (needs administrator rights)",
     };
@@ -72,14 +72,14 @@ public sealed class DiskItem
     public string StatusText => Verdict.Level switch
     {
         SafetyLevel.Eligible => "Eligible",
-        SafetyLevel.EligibleWithWarning => "Extra confirmation",
+        SafetyLevel.NeedsExtraConfirmation => "Extra confirmation",
         _ => "Blocked",
     };
 
     public string StatusDescription => Verdict.Level switch
     {
         SafetyLevel.Eligible => "This drive passes every safety rule and can be used as a Quarovex target.",
-        SafetyLevel.EligibleWithWarning => "This drive can be used, but only after an additional confirmation.",
+        SafetyLevel.NeedsExtraConfirmation => "This drive can be used, but only after an additional confirmation.",
         _ => "Quarovex will never write to this drive.",
     };
 
@@ -90,7 +90,7 @@ public sealed class DiskItem
     public Brush StatusBrush => (Brush)Application.Current.Resources[Verdict.Level switch
     {
         SafetyLevel.Eligible => "StatusEligibleBrush",
-        SafetyLevel.EligibleWithWarning => "StatusWarningBrush",
+        SafetyLevel.NeedsExtraConfirmation => "StatusWarningBrush",
         _ => "StatusBlockedBrush",
     }];
 
@@ -177,7 +177,7 @@ public sealed partial class DevicesViewModel : ObservableObject
         {
             var inApp = await Task.Run(PayloadSource.Version);
             var onDrive = await Task.Run(
-                () => DiskOperations.ReadBootMenu(item.Disk.Number).menu.Info.BootVersion);
+                () => DiskOperations.ReadBootMenu(item.Disk.Number).Drive.Info.BootVersion);
             if (ticket != _versionCheck) { return; }     // the selection moved on
 
             ApplyVersionResult(onDrive, inApp);
@@ -191,7 +191,7 @@ public sealed partial class DevicesViewModel : ObservableObject
             if (ticket != _versionCheck) { return; }
             Log.Warning(ex, "Could not read the boot system version of disk {Disk}", item.Disk.Number);
             VersionTitle = "The boot system version of this drive could not be read";
-            VersionDetail = DriveErrors.Describe(ex, DriveActivity.ReadingConfiguration);
+            VersionDetail = DriveErrors.Describe(ex, DriveActivity.Other);
             ShowVersionBanner = true;
         }
     }
@@ -264,6 +264,27 @@ public sealed partial class DevicesViewModel : ObservableObject
     }
 
     public event EventHandler? Refreshed;
+
+    /// <summary>
+    /// Reads the disks again off the UI thread and rebuilds the list. A failed enumeration is
+    /// logged and shown in StatusMessage, and the previous list stays.
+    /// </summary>
+    public async Task RefreshAsync()
+    {
+        try
+        {
+            _allDisks = await Task.Run(_enumerator.GetDisks);
+        }
+        catch (Exception ex) when (ex is System.Management.ManagementException or UnauthorizedAccessException
+            or System.Runtime.InteropServices.COMException)
+        {
+            Log.Error(ex, "Could not list the disks");
+            StatusMessage = "Could not list the disks: " + ex.Message;
+            return;
+        }
+
+        Rebuild();
+    }
 
     /// <summary>
     /// The task is discarded. CheckDriveVersionAsync handles its expected failures itself, and the

@@ -145,7 +145,7 @@ public sealed partial class IsoManagerViewModel : ObservableObject
         catch (Exception ex) when (ex is IsoLibraryException or IOException or UnauthorizedAccessException)
         {
             Log.Warning(ex, "Could not list ISO files in {Root}", SelectedLibrary.RootPath);
-            Summary = "Could not read the drive: " + Core.Safety.DriveErrors.Describe(ex, Core.Safety.DriveActivity.ReadingLibrary);
+            Summary = "Could not read the drive: " + Core.Safety.DriveErrors.Describe(ex, Core.Safety.DriveActivity.Other);
         }
     }
 
@@ -239,7 +239,7 @@ public sealed partial class IsoManagerViewModel : ObservableObject
                     Log.Error(ex, "Could not add {Name}", name);
                     // Other failures are collected and the loop moves on, so one bad file does not
                     // stop the rest.
-                    failures.Add(name + ": " + Core.Safety.DriveErrors.Describe(ex, Core.Safety.DriveActivity.CopyingFile));
+                    failures.Add(name + ": " + Core.Safety.DriveErrors.Describe(ex, Core.Safety.DriveActivity.CopyIso));
                     // The drive is gone — nothing further can succeed.
                     if (Core.Safety.DriveErrors.LooksRemoved(ex)) break;
                 }
@@ -291,7 +291,7 @@ public sealed partial class IsoManagerViewModel : ObservableObject
         catch (Exception ex) when (ex is IsoLibraryException or IOException or UnauthorizedAccessException)
         {
             Log.Error(ex, "Could not remove {Path}", file.FullPath);
-            MessageBox.Show(Core.Safety.DriveErrors.Describe(ex, Core.Safety.DriveActivity.ReadingLibrary), "Quarovex – could not remove the ISO",
+            MessageBox.Show(Core.Safety.DriveErrors.Describe(ex, Core.Safety.DriveActivity.Other), "Quarovex – could not remove the ISO",
                 MessageBoxButton.OK, MessageBoxImage.Error);
         }
         // Runs whether or not the delete succeeded, so the list matches what is actually on the

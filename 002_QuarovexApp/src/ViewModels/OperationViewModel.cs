@@ -33,7 +33,7 @@ public sealed partial class OperationViewModel : ObservableObject
         IsUpdate = isUpdate;
         // The name check applies only to installs; an update never asks for the drive's name,
         // whatever the verdict says.
-        NeedsNameConfirmation = !isUpdate && verdict.Level == SafetyLevel.NeedsNameConfirmation;
+        NeedsNameConfirmation = !isUpdate && verdict.Level == SafetyLevel.NeedsExtraConfirmation;
     }
 
     public bool IsUpdate { get; }
@@ -175,7 +175,7 @@ public sealed partial class OperationViewModel : ObservableObject
                   or UnauthorizedAccessException or ManagementException)
         {
             Succeeded = false;
-            ResultMessage = DriveErrors.Describe(ex, IsUpdate ? DriveActivity.Updating : DriveActivity.Installing);
+            ResultMessage = DriveErrors.Describe(ex, IsUpdate ? DriveActivity.Update : DriveActivity.Install);
             Serilog.Log.Error(ex, "{Verb} of disk {Disk} failed", verb, _disk.Number);
             Log("FAILED: " + ResultMessage);
         }
