@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Builds Quarovex's boot files into boot/dist: GRUB's BIOS and UEFI images made from Debian's
-# packages, the menu, the font, the theme and manifest.json (read by BootPayload.Load).
+# packages, the menu, the font, the theme, the licence texts and manifest.json (read by
+# BootPayload.Load).
 # Run as root: it installs what it needs. The same path runs on x86 and Arm hosts.
 set -euo pipefail
 
@@ -48,6 +49,11 @@ grub-mkimage -O x86_64-efi -d "$lib/x86_64-efi" -c "$boot/early.cfg" -p /grub \
 cp /usr/share/grub/unicode.pf2 "$dist/esp/grub/fonts/unicode.pf2"
 cp "$boot/grub.cfg" "$dist/esp/grub/grub.cfg"
 cp -r "$boot/themes/." "$dist/esp/quarovex/themes/"
+
+# The full licence texts the app's About page opens; the app embeds them, the drive does not get them.
+mkdir -p "$dist/legal"
+cp /usr/share/common-licenses/GPL-3 "$dist/legal/COPYING-GPL-3.0.txt"
+cp /usr/share/common-licenses/Apache-2.0 "$dist/legal/COPYING-Apache-2.0.txt"
 
 # manifest.json: every file with its size and SHA-256.
 {
