@@ -87,7 +87,7 @@ public sealed class WindowsDiskEnumerator : IDiskEnumerator
                 HasPageFile = letters.Overlaps(pageFiles),
                 HostsWindowsDrive = letters.Contains(systemLetter),
                 // A null protect set means the encryption probe
-                // failed — unproven, so "locked" is unknown.
+                // failed — unproven, so the encryption state is Unknown.
                 Encryption = encrypted is null ? EncryptionState.Unknown
                     : letters.Overlaps(encrypted) ? EncryptionState.Encrypted
                     : EncryptionState.NotEncrypted,

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Builds Quarovex's boot files into boot/dist: GRUB's BIOS and UEFI images made from Debian's
-# packages, the menu, the font, the theme, the licence texts and manifest.json (read by
+# packages, the menu, the fonts, the theme, the licence texts and manifest.json (read by
 # BootPayload.Load).
 # Run as root: it installs what it needs. The same path runs on x86 and Arm hosts.
 set -euo pipefail
@@ -11,10 +11,12 @@ dist="$boot/dist"
 boot_version=${QUAROVEX_BOOT_VERSION:-1.0.0}
 export DEBIAN_FRONTEND=noninteractive
 
-# grub-mkimage and unicode.pf2, for the machine's own architecture.
-if ! command -v grub-mkimage >/dev/null || [ ! -f /usr/share/grub/unicode.pf2 ]; then
+# grub-mkimage, grub-mkfont and unicode.pf2, for the machine's own architecture, and DejaVu Sans
+# for the larger text sizes' fonts.
+dejavu=/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf
+if ! command -v grub-mkimage >/dev/null || [ ! -f /usr/share/grub/unicode.pf2 ] || [ ! -f "$dejavu" ]; then
     apt-get update -q
-    apt-get install -y -q --no-install-recommends grub-common
+    apt-get install -y -q --no-install-recommends grub-common fonts-dejavu-core
 fi
 
 # GRUB's i386-pc and x86_64-efi modules are built for amd64 only: fetch and unpack them.
@@ -47,6 +49,10 @@ grub-mkimage -O x86_64-efi -d "$lib/x86_64-efi" -c "$boot/early.cfg" -p /grub \
     -o "$dist/esp/EFI/BOOT/BOOTX64.EFI" $modules
 
 cp /usr/share/grub/unicode.pf2 "$dist/esp/grub/fonts/unicode.pf2"
+# The Large and Extra large text sizes' fonts, "DejaVu Sans Regular 24" and "... 32" in the themes.
+for size in 24 32; do
+    grub-mkfont -s "$size" -o "$dist/esp/grub/fonts/dejavu-sans-$size.pf2" "$dejavu"
+done
 cp "$boot/grub.cfg" "$dist/esp/grub/grub.cfg"
 cp -r "$boot/themes/." "$dist/esp/quarovex/themes/"
 
