@@ -124,7 +124,7 @@ public static partial class BootMenu
             HasCustomBackground = theme == "custom"
                 && fs.FileExists(CustomDir + @"\background.jpg"),
             Resolution = ResolutionPattern().IsMatch(mode) ? mode : "auto",
-            TimeoutSeconds = int.TryParse(values.GetValueOrDefault("timeout"), out var t) ? t : -1,
+            TimeoutSeconds = int.TryParse(values.GetValueOrDefault("timeout"), out var t) && t is >= -1 and <= 600 ? t : -1,
             TextSize = TextSizes.Contains(values.GetValueOrDefault("btx_size", "normal"))
                 ? values.GetValueOrDefault("btx_size", "normal")
                 : "normal",

@@ -47,7 +47,16 @@ public sealed class ImageFileDevice : IBlockDevice
         // FileMode.Create truncates any existing file; FileShare.None keeps others from touching
         // the image while it is written.
         var stream = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
-        stream.SetLength(sizeBytes);
+        try
+        {
+            stream.SetLength(sizeBytes);
+        }
+        catch
+        {
+            // A size the file system cannot hold must not leave the file locked.
+            stream.Dispose();
+            throw;
+        }
         return new ImageFileDevice(stream);
     }
 
