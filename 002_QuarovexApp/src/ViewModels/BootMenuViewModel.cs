@@ -193,6 +193,12 @@ public sealed partial class BootMenuViewModel : ObservableObject
             // Reading runs off the UI thread; the settings below are assigned after the await,
             // back on the calling context.
             var (quarovex, settings) = await Task.Run(() => DiskOperations.ReadBootMenu(drive.Disk.Number));
+            // A read that ends after another drive was chosen is dropped, so it cannot fill the form.
+            if (drive != SelectedDrive)
+            {
+                return;
+            }
+
             DriveNote = $"Quarovex {quarovex.Info.BootVersion} is installed on this drive " +
                         $"({quarovex.Table.Style.ToString().ToUpperInvariant()}).";
             // Values the drive holds that this tab does not offer fall back to the first theme,
@@ -214,6 +220,11 @@ public sealed partial class BootMenuViewModel : ObservableObject
             exception is InstallException or DiskAccessException or IOException or
                 UnauthorizedAccessException or LayoutException)
         {
+            if (drive != SelectedDrive)
+            {
+                return;
+            }
+
             DriveNote = "Could not read the drive: " + DriveErrors.Describe(exception, DriveActivity.Other);
         }
     }
