@@ -241,6 +241,7 @@ public sealed class WindowsDiskEnumerator : IDiskEnumerator
     static BusKind MapBus(int busType) => busType switch
     {
         1 => BusKind.Scsi,
+        2 => BusKind.Atapi,
         3 => BusKind.Ata,
         7 => BusKind.Usb,
         8 => BusKind.Raid,

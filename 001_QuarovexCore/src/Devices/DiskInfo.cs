@@ -75,6 +75,7 @@ public enum BusKind
     Usb,
     Sata,
     Ata,
+    Atapi,
     Nvme,
     Scsi,
     Raid,
