@@ -14,9 +14,9 @@ namespace Quarovex.Core.Install;
 public static class BootCodeWriter
 {
     /// <summary>
-    /// S is the sector size in bytes; all offsets on the disk are sector numbers multiplied by S.
+    /// The sector size in bytes; all offsets on the disk are sector numbers multiplied by it.
     /// </summary>
-    private const int S = 512;
+    private const int SectorSize = 512;
 
     /// <summary>
     /// Bytes 440 to 511 hold the disk signature, the partition table and the 0x55AA mark. Boot code
@@ -36,13 +36,13 @@ public static class BootCodeWriter
     {
         (long core, long size) = plan.CoreImageArea;
 
-        if (payload.BootImage.Length != S)
+        if (payload.BootImage.Length != SectorSize)
             throw new InstallException("boot.img must be exactly 512 bytes.");
-        if (payload.CoreImage.Length <= S)
+        if (payload.CoreImage.Length <= SectorSize)
             throw new InstallException("core.img is too small to be valid.");
 
         // Pad core.img to whole sectors, so the last read GRUB issues is full.
-        int sectors = (payload.CoreImage.Length + S - 1) / S;
+        int sectors = (payload.CoreImage.Length + SectorSize - 1) / SectorSize;
         if (sectors > size)
             throw new InstallException(
                 $"core.img ({sectors} sectors) does not fit in the space reserved for it ({size} sectors).");
@@ -56,7 +56,7 @@ public static class BootCodeWriter
         bootImg[103] = 0x90;                 // NOP
 
         // 2. core.img: the rest of it starts in the sector after its first.
-        byte[] coreImg = new byte[sectors * S];
+        byte[] coreImg = new byte[sectors * SectorSize];
         payload.CoreImage.CopyTo(coreImg, 0);
         // The blocklist points at core + 1, because boot.img already loads the first sector of
         // core.img itself.
@@ -70,7 +70,7 @@ public static class BootCodeWriter
         var (bootCode, coreImg) = Prepare(payload, plan);
 
         // Refuse to write without a partition table.
-        byte[] sector0 = new byte[S];
+        byte[] sector0 = new byte[SectorSize];
         device.Read(0, sector0);
         // 0x55 0xAA at bytes 510 and 511 marks an existing MBR. Without it there is no partition
         // table to keep.
@@ -83,8 +83,8 @@ public static class BootCodeWriter
         // written back unchanged.
         device.Write(0, sector0);
 
-        // StartLba is a sector number, so multiplying by S gives the byte offset on the device.
-        device.Write(plan.CoreImageArea.StartLba * S, coreImg);
+        // StartLba is a sector number, so multiplying by SectorSize gives the byte offset on the device.
+        device.Write(plan.CoreImageArea.StartLba * SectorSize, coreImg);
         device.Flush();
     }
 
@@ -95,13 +95,13 @@ public static class BootCodeWriter
         // plan that Write used.
         var (bootCode, coreImg) = Prepare(payload, plan);
 
-        byte[] sector0 = new byte[S];
+        byte[] sector0 = new byte[SectorSize];
         device.Read(0, sector0);
         if (!sector0.AsSpan(0, BootCodeLength).SequenceEqual(bootCode))
             throw new InstallException("Verification failed: the boot code in the first sector does not match.");
 
         byte[] core = new byte[coreImg.Length];
-        device.Read(plan.CoreImageArea.StartLba * S, core);
+        device.Read(plan.CoreImageArea.StartLba * SectorSize, core);
         if (!core.AsSpan().SequenceEqual(coreImg))
             throw new InstallException("Verification failed: the GRUB core image on the disk does not match.");
     }

@@ -24,11 +24,11 @@ public sealed record ReadPartitionTable(
 /// </summary>
 public static class PartitionTableReader
 {
-	private const int S = 512;
+	private const int SectorSize = 512;
 
 	public static ReadPartitionTable Read(IBlockDevice device)
 	{
-		byte[] buffer = new byte[S];
+		byte[] buffer = new byte[SectorSize];
 		device.Read(0, buffer);
 
 		// Without the 0x55 0xAA boot signature the disk is reported as raw, with an empty disk id
@@ -70,7 +70,7 @@ public static class PartitionTableReader
 
 	private static ReadPartitionTable ReadGpt(IBlockDevice device)
 	{
-		long lastLba = device.SizeBytes / S - 1;
+		long lastLba = device.SizeBytes / SectorSize - 1;
 
 		ReadPartitionTable primary = ReadGptCopy(device, 1, lastLba, "primary");
 		// The backup header sits in the last sector and must point back to sector 1, mirroring the
@@ -87,14 +87,14 @@ public static class PartitionTableReader
 
 	private static ReadPartitionTable ReadGptCopy(IBlockDevice device, long headerLba, long expectedAlternate, string which)
 	{
-		byte[] header = new byte[S];
-		device.Read(headerLba * S, header);
+		byte[] header = new byte[SectorSize];
+		device.Read(headerLba * SectorSize, header);
 
 		if (!header.AsSpan(0, 8).SequenceEqual("EFI PART"u8))
 			throw new LayoutException($"The {which} GPT header signature is missing.");
 
 		int headerSize = BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(12));
-		if (headerSize < 92 || headerSize > S)
+		if (headerSize < 92 || headerSize > SectorSize)
 			throw new LayoutException($"The {which} GPT header size is invalid.");
 
 		uint storedCrc = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(16));
@@ -125,8 +125,8 @@ public static class PartitionTableReader
 
 		// Rounds up to whole sectors: 128 entries of 128 bytes give 16384 bytes, exactly 32
 		// sectors.
-		byte[] entries = new byte[(entryCount * entrySize + S - 1) / S * S];
-		device.Read(entriesLba * S, entries);
+		byte[] entries = new byte[(entryCount * entrySize + SectorSize - 1) / SectorSize * SectorSize];
+		device.Read(entriesLba * SectorSize, entries);
 
 		// Only the declared entries are hashed, not the padding added by rounding up to a sector.
 		uint entriesCrc = Crc32.Compute(entries.AsSpan(0, entryCount * entrySize));

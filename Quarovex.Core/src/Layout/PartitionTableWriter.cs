@@ -25,7 +25,7 @@ public sealed record LayoutIds(uint MbrDiskSignature, Guid GptDiskGuid, IReadOnl
 /// </summary>
 public static class PartitionTableWriter
 {
-	private const int S = 512;
+	private const int SectorSize = 512;
 
 	public static readonly Guid GptBasicData = new("EBD0A0A2-B9E5-4433-87C0-68B6B72699C7");
 	public static readonly Guid GptEfiSystem = new("C12A7328-F81F-11D2-BA4B-00A0C93EC93B");
@@ -33,10 +33,10 @@ public static class PartitionTableWriter
 
 	public static void Write(IBlockDevice device, LayoutPlan plan, LayoutIds ids)
 	{
-		if (device.SectorSize != S)
+		if (device.SectorSize != SectorSize)
 			throw new LayoutException("Only 512-byte sector devices are supported.");
 
-		if (device.SizeBytes != plan.TotalSectors * S)
+		if (device.SizeBytes != plan.TotalSectors * SectorSize)
 			throw new LayoutException("The plan was made for a disk of a different size.");
 
 		plan.Validate();
@@ -46,16 +46,16 @@ public static class PartitionTableWriter
 		byte[] head = new byte[1024 * 1024];
 		// 33 sectors at the end hold 32 sectors of backup entries and then the backup header in
 		// the last sector.
-		byte[] tail = new byte[33 * S];
+		byte[] tail = new byte[LayoutPlan.GptReservedSectors * SectorSize];
 
 		if (plan.Style == PartitionStyle.Mbr)
-			BuildMbr(head.AsSpan(..S), plan, ids.MbrDiskSignature);
+			BuildMbr(head.AsSpan(..SectorSize), plan, ids.MbrDiskSignature);
 		else
 			BuildGpt(head, tail, plan, ids);
 
 		device.Write(0, head);
 		// The tail is written for MBR too, wiping any stale backup GPT left from earlier use.
-		device.Write((plan.TotalSectors - 33) * S, tail);
+		device.Write((plan.TotalSectors - LayoutPlan.GptReservedSectors) * SectorSize, tail);
 
 		device.Flush();
 	}
@@ -114,7 +114,7 @@ public static class PartitionTableWriter
 		long total = plan.TotalSectors;
 
 		// The protective MBR covers everything from sector one to the end of the device.
-		Span<byte> sector = head.AsSpan(..S);
+		Span<byte> sector = head.AsSpan(..SectorSize);
 		Span<byte> entry  = sector[446..];
 		entry[0] = 0x00;
 		entry[1] = 0x00;
@@ -164,11 +164,11 @@ public static class PartitionTableWriter
 		// The last 33 sectors hold the backup copy, so the last usable is total - 34.
 		long lastUsable = total - 34;
 
-		BuildGptHeader(head.AsSpan(S, S), 1, total - 1, 2, firstUsable, lastUsable, ids.GptDiskGuid, entryCount: 128, entrySize: 128, entriesCrc);
-		entries.CopyTo(head.AsSpan(2 * S));
+		BuildGptHeader(head.AsSpan(SectorSize, SectorSize), 1, total - 1, 2, firstUsable, lastUsable, ids.GptDiskGuid, entryCount: 128, entrySize: 128, entriesCrc);
+		entries.CopyTo(head.AsSpan(2 * SectorSize));
 
 		entries.CopyTo(tail.AsSpan(0));
-		BuildGptHeader(tail.AsSpan(tail.Length - S, S), total - 1, 1, total - 33, firstUsable, lastUsable, ids.GptDiskGuid, entryCount: 128, entrySize: 128, entriesCrc);
+		BuildGptHeader(tail.AsSpan(tail.Length - SectorSize, SectorSize), total - 1, 1, total - LayoutPlan.GptReservedSectors, firstUsable, lastUsable, ids.GptDiskGuid, entryCount: 128, entrySize: 128, entriesCrc);
 	}
 
 	private static void BuildGptHeader(Span<byte> h, long myLba, long alternateLba, long entriesLba,
