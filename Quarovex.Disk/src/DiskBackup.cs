@@ -23,7 +23,7 @@ public static class DiskBackup
         File.WriteAllBytes(Path.Combine(folder, "first-mib.bin"), head);
 
         // 33 sectors of 512 bytes, rounded up to whole sectors of the device.
-        long tailLength = (LayoutPlan.GptReservedSectors * 512 + device.SectorSize - 1) / device.SectorSize * device.SectorSize;
+        long tailLength = (LayoutPlan.GptReservedSectors * LayoutPlan.SectorSize + device.SectorSize - 1) / device.SectorSize * device.SectorSize;
         var tail = new byte[Math.Min(tailLength, device.SizeBytes)];
         long tailOffset = device.SizeBytes - tail.Length;
         device.Read(tailOffset, tail);

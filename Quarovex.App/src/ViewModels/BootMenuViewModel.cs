@@ -297,7 +297,7 @@ public sealed partial class BootMenuViewModel : ObservableObject
             encoder.Frames.Add(BitmapFrame.Create(cropped));
             using var destination = new MemoryStream();
             encoder.Save(destination);
-            if (destination.Length <= 4L * 1024 * 1024)
+            if (destination.Length <= BootMenu.MaxBackgroundBytes)
             {
                 // Frozen so the preview can be handed to the view as an immutable image; only the
                 // bitmap that is returned gets frozen.

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using Quarovex.Core.Layout;
 
 namespace Quarovex.Core.Install;
 
@@ -71,7 +72,7 @@ public sealed class BootPayload
 
         // Only layout version 1 is accepted; the partition layout code depends on it.
         int layout = root.GetProperty("layoutVersion").GetInt32();
-        if (layout != 1)
+        if (layout != LayoutPlan.LayoutVersion)
         {
             throw new InstallException($"The boot files were built for a different disk layout version.");
         }

@@ -25,7 +25,7 @@ public static class Installer
 
         // The plan assumes 512-byte sectors; a plan made for another disk size would place
         // partitions wrongly.
-        if (device.SizeBytes != plan.TotalSectors * 512L)
+        if (device.SizeBytes != plan.TotalSectors * LayoutPlan.SectorSize)
         {
             throw new InstallException("The install plan was made for a disk of a different size.");
         }
@@ -57,7 +57,7 @@ public static class Installer
             : ids.GptDiskGuid.ToString().ToUpperInvariant();
 
         var info = new LayoutInfo(
-            1,
+            LayoutPlan.LayoutVersion,
             payload.BootVersion,
             plan.Style.ToString().ToUpperInvariant(),
             diskIdText,
