@@ -24,9 +24,9 @@ public partial class App : Application
     /// <summary>Dev switch: allow virtual/fake disks so the UI is reviewable without a VM.
     /// Never set in a production run.</summary>
     public static bool DevAllowVirtualDisks { get; private set; }
-    public static new App Current => (App)System.Windows.Application.Current;
+    public static new App Current => (App)Application.Current;
 
-    protected override void OnStartup(System.Windows.StartupEventArgs e)
+    protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
 
@@ -81,7 +81,7 @@ public partial class App : Application
         Shutdown(main.Logs.ExportDiagnosticsTo(zipPath) ? 0 : 1);
     }
 
-    protected override void OnExit(System.Windows.ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         Log.Information("Quarovex exited");
         // Flushes buffered file writes so the exit message reaches disk.

@@ -70,7 +70,7 @@ public static partial class BootMenu
     };
 
     // The text sizes the boot themes come in.
-    public static readonly System.Collections.Generic.IReadOnlyList<string> TextSizes =
+    public static readonly IReadOnlyList<string> TextSizes =
         [
             "normal", "large", "xlarge"
         ];
@@ -185,18 +185,18 @@ public static partial class BootMenu
 
             // The custom theme is a copy of the chosen one with the picture as its desktop image.
             var themeDir = $"quarovex/themes/{theme.Id}/";
-            var theme_txt = Encoding.UTF8.GetString(payload.BootPartitionFiles[themeFile]);
+            var themeText = Encoding.UTF8.GetString(payload.BootPartitionFiles[themeFile]);
             // The image lines go right after the chosen theme's desktop-color line. If that exact
             // line is missing, nothing is replaced and the check below fails instead of writing a
             // theme with no picture.
-            theme_txt = theme_txt.Replace(
+            themeText = themeText.Replace(
                 $"desktop-color: \"{theme.Desktop}\"",
                 $"desktop-color: \"{theme.Desktop}\"\n" +
                 "desktop-image: \"background.jpg\"\n" +
                 "desktop-image-scale-method: \"crop\"\n" +
                 "desktop-image-h-align: \"center\"\n" +
                 "desktop-image-v-align: \"center\"");
-            if (!theme_txt.Contains("desktop-image:"))
+            if (!themeText.Contains("desktop-image:"))
                 throw new InstallException("The built-in theme has an unexpected format.");
 
             if (!fs.DirectoryExists(CustomDir))
@@ -208,7 +208,7 @@ public static partial class BootMenu
             }
             // The custom theme is always saved as theme.txt, whatever the text size, but its
             // content comes from the file for the chosen size.
-            Write(fs, CustomDir + @"\theme.txt", Encoding.UTF8.GetBytes(theme_txt));
+            Write(fs, CustomDir + @"\theme.txt", Encoding.UTF8.GetBytes(themeText));
             Write(fs, CustomDir + @"\select_c.png",
                 payload.BootPartitionFiles[themeDir + "select_c.png"]);
             Write(fs, CustomDir + @"\thumb_c.png",

@@ -55,7 +55,7 @@ public static class BootPartitionWriter
         // compares the same way.
         var result = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
 
-        using var stream = new Install.PartitionStream(device, plan.Efi, writable: false);
+        using var stream = new PartitionStream(device, plan.Efi, writable: false);
         using var fs = new FatFileSystem(stream);
 
         // A partition with no quarovex folder simply has no user files, so the result is empty

@@ -74,7 +74,7 @@ public sealed class BootPayload
         int layout = root.GetProperty("layoutVersion").GetInt32();
         if (layout != LayoutPlan.LayoutVersion)
         {
-            throw new InstallException($"The boot files were built for a different disk layout version.");
+            throw new InstallException("The boot files were built for a different disk layout version.");
         }
 
         byte[]? bootImage = null;

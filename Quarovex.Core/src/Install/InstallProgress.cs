@@ -10,4 +10,4 @@ public sealed record InstallProgress(InstallStep Step, string Message, double Fr
 /// <summary>
 /// Plan, table as read back, and layout.json contents of a verified install.
 /// </summary>
-public sealed record InstallResult(LayoutPlan Plan, Layout.ReadPartitionTable Table, LayoutInfo Info);
+public sealed record InstallResult(LayoutPlan Plan, ReadPartitionTable Table, LayoutInfo Info);

@@ -90,7 +90,7 @@ public static class Installer
     public static InstallResult Verify(IBlockDevice device, LayoutPlan plan, BootPayload payload,
         IDataPartitionFormatter dataFormatter)
     {
-        var table = Layout.PartitionTableReader.Read(device);
+        var table = PartitionTableReader.Read(device);
 
         if (table.Style != plan.Style)
         {

@@ -1,5 +1,3 @@
-using Quarovex.Core.Devices;
-
 namespace Quarovex.Core.Safety;
 
 /// <summary>
