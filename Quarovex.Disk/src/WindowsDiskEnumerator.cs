@@ -178,7 +178,7 @@ public sealed class WindowsDiskEnumerator : IDiskEnumerator
     /// <summary>
     /// Drive letters under BitLocker/device-encryption control, or
     /// null when the probe itself failed (unproven, not "none").
-    /// Protected or converting counts as locked.
+    /// Protected or converting counts as encrypted.
     /// </summary>
     static HashSet<char>? QueryBitLockerLetters()
     {

@@ -26,7 +26,8 @@ public sealed class DiskItem
 {
     public DiskItem(DiskInfo disk, SafetyVerdict verdict)
     {
-        Disk = disk;        Verdict = verdict;
+        Disk = disk;
+        Verdict = verdict;
     }
 
     public DiskInfo Disk { get; }
